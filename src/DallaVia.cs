@@ -114,10 +114,10 @@ namespace CydaNia
 
                 if (strAppsRunning != null)
                 {
-                    // This is a plain substring test, so an app whose name is contained in one
-                    // already listed is not added. Writing a Machine variable needs rights to
-                    // change it, and a failure here propagates to the caller.
-                    if (!strAppsRunning.Contains(applicationName))
+                    // The name is matched exactly against the ';'-separated names already listed.
+                    // Writing a Machine variable needs rights to change it, and a failure here
+                    // propagates to the caller.
+                    if (Array.IndexOf(strAppsRunning.Split(';'), applicationName) < 0)
                     {
                         Environment.SetEnvironmentVariable("DALLAVIAAPPS", strAppsRunning + ";" + applicationName, EnvironmentVariableTarget.Machine);
                     }
@@ -175,17 +175,10 @@ namespace CydaNia
         {
             try
             {
-                // DALLAVIA is read only on the first call, while the client is created; from then
-                // on this returns true without rereading it. A process that starts with tracing
-                // off therefore never checks again.
+                // DALLAVIA is read on every call until it is found on; the client is then created,
+                // and from then on this returns true without rereading it.
                 if (client == null)
                 {
-                    client = new UdpClient();
-                    // Broadcast is enabled so the host can be a broadcast address. DontFragment
-                    // makes large datagrams fail with a size error instead of being split.
-                    client.EnableBroadcast = true;
-                    client.DontFragment = true;
-
                     string strDallaViaState = Environment.GetEnvironmentVariable("DALLAVIA");
                     if (string.IsNullOrEmpty(strDallaViaState))
                     {
@@ -196,6 +189,12 @@ namespace CydaNia
                     {
                         return false;
                     }
+
+                    client = new UdpClient();
+                    // Broadcast is enabled so the host can be a broadcast address. DontFragment
+                    // makes large datagrams fail with a size error instead of being split.
+                    client.EnableBroadcast = true;
+                    client.DontFragment = true;
                 }
                 return true;
             }

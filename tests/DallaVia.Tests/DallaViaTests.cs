@@ -65,6 +65,20 @@ namespace CydaNia.Tests
         }
 
         [Fact]
+        public void Listener_SendsNothingUntilDallaViaIsOn()
+        {
+            DallaViaListener listener = new DallaViaListener();
+            Environment.SetEnvironmentVariable("DALLAVIA", null);
+
+            listener.WriteLine("first");
+            listener.WriteLine("second");
+
+            AssertNothingArrives();
+            Environment.SetEnvironmentVariable("DALLAVIA", "On");
+            Assert.True(listener.AttachToDallaViaQueue());
+        }
+
+        [Fact]
         public void WriteLine_WithoutTarget_SendsToLocalhostPort59165()
         {
             using (UdpClient defaultCollector = new UdpClient(new IPEndPoint(IPAddress.Loopback, 59165)))
