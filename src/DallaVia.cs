@@ -18,6 +18,7 @@ using System;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security;
 using System.Text;
 
 namespace CydaNia
@@ -91,41 +92,50 @@ namespace CydaNia
             StringBuilder msg;
 
             // Set-up runs on the first write of the process only. The three sources share one
-            // listener, so all levels reach the same UDP sender. The check-then-set is not locked,
-            // so two first writes at once can both run it.
-            if (!LogRunning)
+            // listener, so all levels reach the same UDP sender. The check-then-set is locked on
+            // that listener, so two first writes at once run it only once.
+            lock (mtl)
             {
-                // Clear existing Trace Listeners
-                customerLog.Listeners.Clear();
-                supportLog.Listeners.Clear();
-                engineeringLog.Listeners.Clear();
-
-                // Add new Trace Listener(s)
-                customerLog.Listeners.Add(mtl);
-                supportLog.Listeners.Add(mtl);
-                engineeringLog.Listeners.Add(mtl);
-
-                // Running....
-                LogRunning = true;
-                // The first caller's name is kept for the whole process; later calls with another
-                // name do not change it.
-                DallaViaAppName = applicationName;
-                string strAppsRunning = Environment.GetEnvironmentVariable("DALLAVIAAPPS");
-
-                if (strAppsRunning != null)
+                if (!LogRunning)
                 {
-                    // The name is matched exactly against the ';'-separated names already listed.
-                    // Writing a Machine variable needs rights to change it, and a failure here
-                    // propagates to the caller.
-                    if (Array.IndexOf(strAppsRunning.Split(';'), applicationName) < 0)
+                    // Clear existing Trace Listeners
+                    customerLog.Listeners.Clear();
+                    supportLog.Listeners.Clear();
+                    engineeringLog.Listeners.Clear();
+
+                    // Add new Trace Listener(s)
+                    customerLog.Listeners.Add(mtl);
+                    supportLog.Listeners.Add(mtl);
+                    engineeringLog.Listeners.Add(mtl);
+
+                    // Running....
+                    LogRunning = true;
+                    // The first caller's name is kept for the whole process; later calls with another
+                    // name do not change it.
+                    DallaViaAppName = applicationName;
+                    string strAppsRunning = Environment.GetEnvironmentVariable("DALLAVIAAPPS");
+
+                    // Writing a Machine variable needs rights to change it; without them the app
+                    // goes unlisted and the message is still sent.
+                    try
                     {
-                        Environment.SetEnvironmentVariable("DALLAVIAAPPS", strAppsRunning + ";" + applicationName, EnvironmentVariableTarget.Machine);
+                        if (strAppsRunning != null)
+                        {
+                            // The name is matched exactly against the ';'-separated names already listed.
+                            if (Array.IndexOf(strAppsRunning.Split(';'), applicationName) < 0)
+                            {
+                                Environment.SetEnvironmentVariable("DALLAVIAAPPS", strAppsRunning + ";" + applicationName, EnvironmentVariableTarget.Machine);
+                            }
+                        }
+                        else
+                        {
+                            // Only reached when the variable is absent, so the value is just the name.
+                            Environment.SetEnvironmentVariable("DALLAVIAAPPS", strAppsRunning + applicationName, EnvironmentVariableTarget.Machine);
+                        }
                     }
-                }
-                else
-                {
-                    // Only reached when the variable is absent, so the value is just the name.
-                    Environment.SetEnvironmentVariable("DALLAVIAAPPS", strAppsRunning + applicationName, EnvironmentVariableTarget.Machine);
+                    catch (SecurityException)
+                    {
+                    }
                 }
             }
             // The check comes after set-up, so a first call with an empty message still registers
@@ -278,11 +288,17 @@ namespace CydaNia
             {
                 // The timestamp goes in front of whatever Write calls have already buffered, so
                 // the sent line reads "time ; header; message". The buffer is emptied after each
-                // send, so every line starts fresh.
+                // send, even one that throws, so every line starts fresh.
                 strMsgBuffer.Insert(0, DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff") + " ; ");
                 strMsgBuffer.Append(sMessage);
-                Send(strMsgBuffer.ToString());
-                strMsgBuffer.Remove(0, strMsgBuffer.Length);
+                try
+                {
+                    Send(strMsgBuffer.ToString());
+                }
+                finally
+                {
+                    strMsgBuffer.Remove(0, strMsgBuffer.Length);
+                }
             }
         }
     }
