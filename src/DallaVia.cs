@@ -89,8 +89,6 @@ namespace CydaNia
                                      string traceMessage, TraceEventType logType,
                                      int logMessageNumber)
         {
-            StringBuilder msg;
-
             // Set-up runs on the first write of the process only. The three sources share one
             // listener, so all levels reach the same UDP sender. The check-then-set is locked on
             // that listener, so two first writes at once run it only once.
@@ -145,7 +143,7 @@ namespace CydaNia
                 throw new Exception("Invalid parm traceMessage.");
             }
 
-            msg = new StringBuilder();
+            StringBuilder msg = new StringBuilder();
             if (!string.IsNullOrEmpty(applicationName))
             {
                 msg.Append(" " + applicationName.ToUpper() + "; ");
