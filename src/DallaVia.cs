@@ -260,7 +260,7 @@ namespace CydaNia
                 // WSAEMSGSIZE: the datagram exceeded the socket's limit, so the text is cut to its
                 // first 513 characters plus a marker and sent once more; a message of 513
                 // characters or fewer would make Remove throw here instead.
-                if (e.ErrorCode == 10040) // Message Too long
+                if (e.SocketErrorCode == SocketError.MessageSize)
                 {
                     traceMessage = traceMessage.Remove(513) + " {Truncated...}";
                     Send(traceMessage);
